@@ -336,9 +336,8 @@ namespace Quarelix.SyncSide
         {
             get
             {
-                // CodeBase is a URI, so after GetDirectoryName the result starts with "file:\";
-                // removing those six characters leaves a plain local path.
-                var exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
+                // CodeBase is a URI; its local path gives the folder on every OS.
+                var exePath = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
                 if(exePath.StartsWith(@"file:\"))
                     exePath = exePath.Substring(6);
                 return exePath;
