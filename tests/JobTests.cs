@@ -69,7 +69,7 @@ namespace Quarelix.SyncSide.Tests
             Assert.False(refused.Successful);
             Assert.Contains("refused", refused.Message);
 
-            var stopped = LimsServer.Start("http://127.0.0.1:0", "lab", "lab-pass", 2, Path.Combine(AppContext.BaseDirectory, "lims-data.json"));
+            var stopped = Start();
             Common.Settings.Pass = "lab-pass";
             Common.Settings.ConnectionString = stopped.Urls.First();
             await stopped.StopAsync();

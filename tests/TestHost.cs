@@ -9,6 +9,8 @@ using CORE.Synchronizing;
 
 using Lims;
 
+using Microsoft.AspNetCore.Builder;
+
 using Newtonsoft.Json;
 
 using PnP.SyncSide;
@@ -27,13 +29,10 @@ namespace Quarelix.SyncSide.Tests
         {
             AppId = "test-app", Settings = new SynchronizerSettings(), CoreConnection = new CoreConnectionV8(), Logger = new HostLogger()
         };
-        public static readonly string Url = Start();
+        public static readonly string Url = Start().Urls.First();
 
-        public static string Start()
-        {
-            var app = LimsServer.Start("http://127.0.0.1:0", "lab", "lab-pass", 2, Path.Combine(AppContext.BaseDirectory, "lims-data.json"));
-            return app.Urls.First();
-        }
+        public static WebApplication Start() =>
+            LimsServer.Start("http://127.0.0.1:0", "lab", "lab-pass", 2, Path.Combine(AppContext.BaseDirectory, "lims-data.json"));
 
         /// <summary>Forgets what Common has loaded, as a new start of the host would.</summary>
         public static void Restart()

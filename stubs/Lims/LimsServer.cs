@@ -41,9 +41,15 @@ public static class LimsServer
         IEnumerable<JObject> OfOrder(string table, string field, string links, JToken? folderNo) =>
             Rows(table).Where(r => Where(links, "folderNo", folderNo).Any(l => l[field]?.ToString() == r[field]?.ToString()));
         IEnumerable<JObject> Page(IEnumerable<JObject> rows, JToken? page) => rows.Skip(((int)page! - 1) * pageSize).Take(pageSize);
-        IEnumerable<JObject> Updates(string table, string keyField, JObject query) => Page(Rows(table)
-            .Where(r => (DateTime)r["ChangedAt"]! > (DateTime)query["hotStamp"]!)
-            .OrderBy(r => (DateTime)r["ChangedAt"]!).ThenBy(r => r[keyField]?.ToString()), query["page"]);
+        // The update scripts take one JSON string that holds all their arguments.
+        IEnumerable<JObject> Updates(string? table, string? keyField)
+        {
+            var query = JObject.Parse((string)args[0]!);
+            table ??= (string)query["tableName"]!;
+            keyField ??= (string)query["uniqueKeyField"]!;
+            return Page(Rows(table).Where(r => (DateTime)r["ChangedAt"]! > (DateTime)query["hotStamp"]!)
+                .OrderBy(r => (DateTime)r["ChangedAt"]!).ThenBy(r => r[keyField]?.ToString()), query["page"]);
+        }
 
         switch (call)
         {
@@ -71,12 +77,10 @@ public static class LimsServer
                 row["ChangedAt"] = DateTime.Now;
                 return "modified";
         }
-        // The update scripts take one JSON string that holds all their arguments.
-        JObject Query() => JObject.Parse((string)args[0]!);
         IEnumerable<JObject>? rows = name switch
         {
-            "GetUpdateFor" => Updates((string)Query()["tableName"]!, (string)Query()["uniqueKeyField"]!, Query()),
-            "GetUpdatesForTest" => Updates("OrderTest", "orderTestId", Query()),
+            "GetUpdateFor" => Updates(null, null),
+            "GetUpdatesForTest" => Updates("OrderTest", "orderTestId"),
             "GetFacility" => Where("Facility", "rasClientId", args[0]),
             "GetActiveFacilities" => Page(Where("Facility", "active", true), args[0]),
             "GetContactInfo" => Where("Contact", "contactId", args[0]),
