@@ -38,8 +38,11 @@ public static class LimsServer
         IEnumerable<JObject> Rows(string table) => tables[table]?.Children<JObject>() ?? Enumerable.Empty<JObject>();
         IEnumerable<JObject> Where(string table, string field, JToken? key) => Rows(table).Where(r => r[field]?.ToString() == key?.ToString());
         // Rows of a table whose field is named by the rows of another table that belong to the test order.
-        IEnumerable<JObject> OfOrder(string table, string field, string links, JToken? folderNo) =>
-            Rows(table).Where(r => Where(links, "folderNo", folderNo).Any(l => l[field]?.ToString() == r[field]?.ToString()));
+        IEnumerable<JObject> OfOrder(string table, string field, string links, JToken? folderNo)
+        {
+            var named = Where(links, "folderNo", folderNo).Select(l => l[field]?.ToString()).ToHashSet();
+            return Rows(table).Where(r => named.Contains(r[field]?.ToString()));
+        }
         IEnumerable<JObject> Page(IEnumerable<JObject> rows, JToken? page) => rows.Skip(((int)page! - 1) * pageSize).Take(pageSize);
         // The update scripts take one JSON string that holds all their arguments.
         IEnumerable<JObject> Updates(string? table, string? keyField)
