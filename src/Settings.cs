@@ -158,8 +158,7 @@ namespace Quarelix.SyncSide
             };
             // This result is returned as is, so a null from the script reaches the caller as null
             // rather than as an empty table.
-            var result = DataAccess.GetDataTableScript("GetUpdatesForTest", new List<object>() { Newtonsoft.Json.Linq.JObject.FromObject(json).ToString() });
-            return result;
+            return DataAccess.GetDataTableScript("GetUpdatesForTest", new List<object>() { Newtonsoft.Json.Linq.JObject.FromObject(json).ToString() });
         }
 
         public System.Data.DataRow GetContactInfo(string clientUniqueKey)
@@ -243,14 +242,12 @@ namespace Quarelix.SyncSide
 
         public System.Data.DataTable GetReportsForTestOrder(string folderNo)
         {
-            var result = DataAccess.GetDataTableScript("GetReportsForTestOrder", new List<object>() { folderNo});
-            return result;
+            return DataAccess.GetDataTableScript("GetReportsForTestOrder", new List<object>() { folderNo});
         }
 
         public string GetReport(string starDoc)
         {
-            var result = DataAccess.GetReport(starDoc);
-            return result;
+            return DataAccess.GetReport(starDoc);
         }
 
         public System.Data.DataTable GetStaticDataFor(string category)
