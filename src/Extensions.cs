@@ -48,7 +48,7 @@ namespace Quarelix.SyncSide
         {
             switch (obj)
             {
-                case DBNull v:
+                case DBNull:
                     return null;
             }
             return obj;
